@@ -18,9 +18,6 @@ namespace CyleMex
                            "M5,11 L19,11 L19,21 L5,21 Z");
 
         private enum Veza { Iskljuceno, Povezivanje, Povezano, Prekidanje }
-        /// <summary>
-        /// Not read by any code in this file.
-        /// </summary>
         private static readonly TimeSpan RokOsvezavanja = TimeSpan.FromHours(24);
 
         private Nalog? nalog;
@@ -249,6 +246,32 @@ namespace CyleMex
             // Clicking while connecting also stops, so a hanging start can be cancelled.
             if (veza == Veza.Povezano || veza == Veza.Povezivanje) await Prekini();
             else await Povezi();
+        }
+
+        private async System.Threading.Tasks.Task Povezi()
+        {
+            radi = true; veza = Veza.Povezivanje; PrikaziGreskuVeze(null); Osvezi();
+            try
+            {
+                // Settings older than RokOsvezavanja are fetched again with the saved key; a new
+                // key is made only at sign-in.
+                if (DateTime.UtcNow - nalog!.Osvezeno > RokOsvezavanja)
+                {
+                    var (wg, token) = await Api.Prijava(nalog.Email, nalog.Lozinka, nalog.UredjajId, nalog.JavniKljuc);
+                    nalog.Wg = wg;
+                    nalog.Token = token;
+                    nalog.Osvezeno = DateTime.UtcNow;
+                    nalog.Sacuvaj();
+                }
+                Servis.UpisiKonfiguraciju(nalog.WgQuick());
+                await System.Threading.Tasks.Task.Run(Servis.Povezi);
+            }
+            // The server no longer accepts the saved account, so the user signs in again.
+            catch (ApiGreska e) when (e.Kod == 401 || e.Kod == 403) { await OdjaviSe(e.Message); }
+            catch (ApiGreska e) { PrikaziGreskuVeze(e.Message); }
+            catch (Exception) { PrikaziGreskuVeze("Povezivanje nije uspelo. Pokušajte ponovo za minut."); }
+            radi = false;
+            await OsveziStanje();
         }
 
         private async System.Threading.Tasks.Task Prekini()
