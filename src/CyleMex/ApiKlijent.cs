@@ -41,7 +41,7 @@ namespace CyleMex
         {
             Klijent = new HttpClient
             {
-                BaseAddress = new Uri("https://www.firma.example/vpn-api/"),
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("CYLEMEX_API") ?? "https://www.firma.example/vpn-api/"),
                 Timeout = TimeSpan.FromSeconds(30),
             };
             Klijent.DefaultRequestHeaders.UserAgent.ParseAdd("CyleMex/1.0 (windows)");
@@ -94,7 +94,7 @@ namespace CyleMex
                 // A separate client is used because Klijent carries a base address and the 30
                 // second timeout.
                 using var k = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-                var s = (await k.GetStringAsync("https://api.ipify.org")).Trim();
+                var s = (await k.GetStringAsync(Environment.GetEnvironmentVariable("CYLEMEX_IP") ?? "https://api.ipify.org")).Trim();
                 // Anything longer than 45 characters, the longest textual IPv6 form, is treated as
                 // not an address and returns null.
                 return s.Length <= 45 ? s : null;
