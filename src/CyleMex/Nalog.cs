@@ -19,9 +19,7 @@ namespace CyleMex
         /// </summary>
         private static readonly byte[] Dodatak = Encoding.UTF8.GetBytes("rs.midenor.vpn");
 
-        private static string Putanja => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "CyleMex", "nalog.dat");
+        private static string Putanja => Path.Combine(Servis.Folder, "nalog.dat");
 
         public string Email { get; set; } = "";
         public string Lozinka { get; set; } = "";

@@ -16,7 +16,7 @@ namespace CyleMex
         [DllImport("tunnel.dll", EntryPoint = "WireGuardTunnelService", CallingConvention = CallingConvention.Cdecl)]
         private static extern bool WireGuardTunnelService([MarshalAs(UnmanagedType.LPWStr)] string confPath);
 
-        /// <summary>The folder Nalog uses too, so --ukloni leaves nothing behind.</summary>
+        /// <summary>Also holds Nalog's file, so --ukloni leaves nothing behind.</summary>
         public static string Folder => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyleMex");
 

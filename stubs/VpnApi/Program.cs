@@ -22,12 +22,13 @@ app.MapPost("/vpn-api/prijava", (Prijava p) =>
         return Results.Json(new { ok = false, poruka = "Neispravan javni ključ uređaja." }, statusCode: 400);
 
     var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+    var id = p.uredjaj?.id ?? "";
     int oktet;
     lock (brava)
     {
         // Each device keeps its address; a new device gets the next free one from 10.66.0.2.
-        if (!adrese.TryGetValue(p.uredjaj?.id ?? "", out oktet))
-            adrese[p.uredjaj?.id ?? ""] = oktet = adrese.Count + 2;
+        if (!adrese.TryGetValue(id, out oktet))
+            adrese[id] = oktet = adrese.Count + 2;
         tokeni.Add(token);
     }
 
